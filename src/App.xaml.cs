@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace TruckStudioUpdater
+{
+    public partial class App : Application
+    {
+    }
+}
